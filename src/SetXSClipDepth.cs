@@ -63,7 +63,7 @@ namespace XSClip
         {
             string appPath = "";
             string assemblyCodeBase = Assembly.GetExecutingAssembly().GetName().CodeBase;
-            appPath = assemblyCodeBase.Substring(8); // Remove "file:///"
+            appPath = new Uri(assemblyCodeBase).LocalPath; // The code base is a file URI
             AppPath = Path.GetDirectoryName(appPath);
         }
 
