@@ -103,8 +103,8 @@ namespace XSClip
                         {
                         // Searching all classes returns every EC instance on the element; only the
                         // one whose class is NamedBoundaryProperties is edited.
-                        var ecInstance = DgnECManager.Manager.GetElementProperties(nb.Element, ECQueryProcessFlags.SearchAllClasses);
-                        foreach (IDgnECInstance ecObject in ecInstance)
+                        var ecInstances = DgnECManager.Manager.GetElementProperties(nb.Element, ECQueryProcessFlags.SearchAllClasses);
+                        foreach (IDgnECInstance ecObject in ecInstances)
                             {
                             if (ecObject.ClassDefinition.Name != xsNamedBoundaryClassName)
                                 {
